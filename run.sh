@@ -1,15 +1,26 @@
 #!/usr/bin/env bash
-# The project's command (README): `bash run.sh test`. It installs what a new machine lacks and
-# builds the driver with its stand-ins.
+# The project's commands (README): `bash run.sh test` and `bash run.sh start [project.xml]`.
+# Each installs what a new machine lacks, builds, starts the stand-in serial lines
+# (stubs/serial-line.sh), runs under Mono with the line shim preloaded, and stops the lines at the end.
 set -eu
 cd "$(dirname "$0")"
 need=
 command -v mono >/dev/null || need="$need mono-devel"
+command -v socat >/dev/null || need="$need socat"
+command -v gcc >/dev/null || need="$need gcc"
+/usr/bin/python3 -c 'import pymodbus' 2>/dev/null || need="$need python3-pymodbus"
 if [ -n "$need" ]; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y $need
 fi
 case "${1:-}" in
 test) dotnet build -nologo src ;;
-*) echo "usage: bash run.sh test" >&2; exit 2 ;;
+start) dotnet build -nologo example/Host ;;
+*) echo "usage: bash run.sh test | start [project.xml]" >&2; exit 2 ;;
 esac
+bash stubs/serial-line.sh start
+trap 'bash stubs/serial-line.sh stop' EXIT
+export LD_PRELOAD=$PWD/stubs/pty_modem_lines.so
+if [ "$1" = start ]; then
+    mono example/Host/bin/Debug/net48/Host.exe "${2:-example/project.xml}"
+fi
