@@ -264,8 +264,9 @@ namespace ModbusSerial
 
 
         /// <summary>
-        /// One scanner and one thread are created for each configured port. All scanners are built
-        /// and their ports opened before any thread starts.
+        /// One scanner and one thread are created for each port that opens; a port that cannot be
+        /// opened gets none, so its devices keep the connect error. All scanners are built and their
+        /// ports opened before any thread starts.
         /// </summary>
         public void Start()
         {
@@ -286,6 +287,8 @@ namespace ModbusSerial
                     // first scan pass does not write stale shared-memory values back to the
                     // devices.
                     res = dscan.DriverInitial();
+
+                    if (res != 0) continue;
 
                     ThreadStart scan = dscan.Scan;
 
