@@ -14,13 +14,15 @@ if [ -n "$need" ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y $need
 fi
 case "${1:-}" in
-test) dotnet build -nologo src ;;
+test) dotnet build -nologo tests/ModbusSerial.Tests ;;
 start) dotnet build -nologo example/Host ;;
 *) echo "usage: bash run.sh test | start [project.xml]" >&2; exit 2 ;;
 esac
 bash stubs/serial-line.sh start
 trap 'bash stubs/serial-line.sh stop' EXIT
 export LD_PRELOAD=$PWD/stubs/pty_modem_lines.so
-if [ "$1" = start ]; then
+if [ "$1" = test ]; then
+    dotnet test --no-build tests/ModbusSerial.Tests
+else
     mono example/Host/bin/Debug/net48/Host.exe "${2:-example/project.xml}"
 fi
