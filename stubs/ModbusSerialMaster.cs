@@ -2,6 +2,7 @@
 // A Modbus serial master over an open SerialPort with RTU or ASCII framing; no retries, no TCP, no
 // slave side.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
@@ -127,7 +128,7 @@ namespace Modbus.IO
             return data;
         }
 
-        static string Hex(System.Collections.Generic.IEnumerable<byte> data)
+        static string Hex(IEnumerable<byte> data)
         {
             return string.Concat(data.Select(b => b.ToString("X2")));
         }
