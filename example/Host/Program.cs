@@ -5,6 +5,8 @@ using SharedMemory;
 
 class Program
 {
+    const string Commands = "Commands: show, DO <addr> <0|1>, AO <addr> <value>, quit";
+
     static void Main(string[] args)
     {
         var project = new Project.XMLProject(args.Length > 0 ? args[0] : "example/project.xml");
@@ -17,7 +19,7 @@ class Program
         driver.Project = project;
         driver.Start();
         Console.WriteLine("GetLastError() = " + driver.GetLastError());
-        Console.WriteLine("Commands: show, DO <addr> <0|1>, AO <addr> <value>, quit");
+        Console.WriteLine(Commands);
 
         var memory = new SharedMemOperator();
         string line;
@@ -35,7 +37,7 @@ class Program
             else if (words[0] == "AO" && words.Length == 3)
                 memory.WriteInt16Regs(_RegType.AO, int.Parse(words[1]), 1, new[] { short.Parse(words[2]) });
             else
-                Console.WriteLine("Commands: show, DO <addr> <0|1>, AO <addr> <value>, quit");
+                Console.WriteLine(Commands);
         }
         driver.Stop();
     }
