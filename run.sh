@@ -18,8 +18,8 @@ test) dotnet build -nologo tests/ModbusSerial.Tests ;;
 start) dotnet build -nologo example/Host ;;
 *) echo "usage: bash run.sh test | start [project.xml]" >&2; exit 2 ;;
 esac
-bash stubs/serial-line.sh start
 trap 'bash stubs/serial-line.sh stop' EXIT
+bash stubs/serial-line.sh start
 export LD_PRELOAD=$PWD/stubs/pty_modem_lines.so
 if [ "$1" = test ]; then
     dotnet test --no-build tests/ModbusSerial.Tests
