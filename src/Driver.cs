@@ -328,6 +328,10 @@ namespace ModbusSerial
                 }
             }
 
+            // An aborted thread cannot be started again, so the next Start builds new scanners.
+            listThreadScan.Clear();
+            listDriverScan.Clear();
+
         }
 
         public int GetLastError()

@@ -166,6 +166,18 @@ namespace ModbusSerial.Tests
             }
         }
 
+        [Fact]
+        public void StartAfterStop_PollsAgain()
+        {
+            Start(Project(new[] { Port(0, Com1) }, Device(Com1, 1, "AI 0 1")));
+            WaitFor(() => Registers(_RegType.AI, 0, 1)[0] == 1000, "AI 1000");
+            driver.Stop();
+
+            memory.WriteInt16Regs(_RegType.AI, 0, 1, new short[] { -1 });
+            driver.Start();
+            WaitFor(() => Registers(_RegType.AI, 0, 1)[0] == 1000, "AI 1000 after the restart");
+        }
+
         [Theory]
         [InlineData(0, 1)]
         [InlineData(1, 0)]
