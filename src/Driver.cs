@@ -340,8 +340,8 @@ namespace ModbusSerial
         }
 
         /// <summary>
-        /// An empty setting counts as 0. The value is parsed as Int16, so text outside -32768 to
-        /// 32767 or that is not numeric throws.
+        /// An empty setting counts as 0. The value is parsed as Int32, so every Modbus address
+        /// (0 to 65535) is taken; text that is not numeric throws.
         /// </summary>
         public int ConvertToInt(string key)
         {
@@ -349,7 +349,7 @@ namespace ModbusSerial
             if (key == "")
                 key = "0";
 
-            return Convert.ToInt16(key);
+            return Convert.ToInt32(key);
         }
 
     }

@@ -200,12 +200,12 @@ namespace ModbusSerial.Tests
         }
 
         [Fact]
-        public void ConvertToInt_ReadsEmptyAsZeroAndRefusesTextOutsideInt16()
+        public void ConvertToInt_ReadsEmptyAsZeroAndTakesEveryModbusAddress()
         {
             var plain = new Driver();
 
             Assert.Equal(0, plain.ConvertToInt(""));
-            Assert.Throws<OverflowException>(() => plain.ConvertToInt("40000"));
+            Assert.Equal(65535, plain.ConvertToInt("65535"));
         }
 
         /// <summary>
