@@ -103,10 +103,10 @@ namespace ModbusSerial
                     mcom.Mode = _project.GetDriver("Mode" + i.ToString());
                     mcom.Baudrate = Convert.ToInt64(_project.GetDriver("BaudRate" + i.ToString()));
                     mcom.DataBit = ConvertToInt(_project.GetDriver("DataBit" + i.ToString()));
-                    // Only the first character of the parity text is used. With "0", "1" or
-                    // anything else it becomes 0, 1 or another value, and SerialConnect maps these
-                    // to none, odd or even.
-                    mcom.Parity = ConvertToInt(_project.GetDriver("Parity" + i.ToString()).Substring(0, 1));
+                    // Only the first character of the parity text is used, and an empty one reads
+                    // as "0". With "0", "1" or anything else it becomes 0, 1 or another value, and
+                    // SerialConnect maps these to none, odd or even.
+                    mcom.Parity = ConvertToInt(_project.GetDriver("Parity" + i.ToString()).PadRight(1, '0').Substring(0, 1));
                     mcom.StopBit = ConvertToInt(_project.GetDriver("StopBit" + i.ToString()));
                     mcom.Timeout = ConvertToInt(_project.GetDriver("TimeOut" + i.ToString()));
                     mcom.DelayBetweenPoll = ConvertToInt(_project.GetDriver("DelayBetweenPoll" + i.ToString()));
