@@ -92,6 +92,7 @@ namespace ModbusSerial
                 for (int i = 0; i < modbusCom.ListDevice.Count; i++)
                 {
                     ID = modbusCom.ListDevice[i].ID;
+                    bool blockFailed = false;
 
                     for (int j = 0; j < modbusCom.ListDevice[i].ListRegister.Count; j++)
                     {
@@ -149,13 +150,15 @@ namespace ModbusSerial
 
                             RegOperator.WriteString(modbusCom.ListDevice[i].MessageAddr, tmpMessage);
 
+                            blockFailed = true;
                         }
                     }
 
 
-                    // The status bit is set to 1 after every device, even if one of its blocks
-                    // failed above.
-                    RegOperator.WriteOneBit(_RegType.DI, modbusCom.ListDevice[i].StatusAddr, 1);
+                    // The status bit is set to 1 after every device none of whose blocks failed
+                    // above.
+                    if (!blockFailed)
+                        RegOperator.WriteOneBit(_RegType.DI, modbusCom.ListDevice[i].StatusAddr, 1);
 
                     System.Threading.Thread.Sleep(modbusCom.DelayBetweenPoll);
 
