@@ -30,7 +30,7 @@ namespace ModbusSerial
         private int _inputRegisterOffset = -1;
         private int _holdingRegisterOffset = -1;
         private int _inputStatusOffset = -1;
-        private int _coilStausOffset = -1;
+        private int _coilStatusOffset = -1;
         private int _stringOffset = -1;
 
         List<ModbusCom> listModbusCom = new List<ModbusCom>();
@@ -58,7 +58,7 @@ namespace ModbusSerial
 
         public int CoilStatusOffset
         {
-            set { _coilStausOffset = value; }
+            set { _coilStatusOffset = value; }
         }
 
         public int StringOffset
@@ -79,21 +79,21 @@ namespace ModbusSerial
 
                 _project.DriverKey = driverKey;
 
-                int comPortNumble = ConvertToInt(_project.GetDriver("ComPortNumber"));
+                int comPortNumber = ConvertToInt(_project.GetDriver("ComPortNumber"));
 
                 // With no ports or no devices configured, the setter returns early. Nothing is
                 // built, and Start then does nothing.
-                if (comPortNumble <= 0) return;
+                if (comPortNumber <= 0) return;
 
-                int deviceNumble = ConvertToInt(_project.GetDriver("DeviceNum"));
+                int deviceNumber = ConvertToInt(_project.GetDriver("DeviceNum"));
 
-                if (deviceNumble <= 0) return;
+                if (deviceNumber <= 0) return;
 
 
                 #region 記錄使用幾個COM port
                 string CheckCOM;
 
-                for (int i = 0; i < comPortNumble; i++)
+                for (int i = 0; i < comPortNumber; i++)
                 {
                     CheckCOM = _project.GetDriver("ComPort" + i.ToString());
 
@@ -124,11 +124,11 @@ namespace ModbusSerial
 
                 // GetDevice reads from whichever device DeviceKey selects, so the key must be
                 // switched before each device's values are read.
-                for (int i = 0; i < deviceNumble; i++)
+                for (int i = 0; i < deviceNumber; i++)
                 {
                     _project.DeviceKey = _project.GetDeviceKey(i);
 
-                    int registerNumble = ConvertToInt(_project.GetDevice("RegisterNumber"));
+                    int registerNumber = ConvertToInt(_project.GetDevice("RegisterNumber"));
 
                     ModbusDevice md = new ModbusDevice();
 
@@ -136,7 +136,7 @@ namespace ModbusSerial
 
                     md.ListRegister = new List<ModbusDeviceRegister>();
 
-                    if (registerNumble > 0)
+                    if (registerNumber > 0)
                     {
 
                         // The device ID is read only when the device has registers. A device with
@@ -144,7 +144,7 @@ namespace ModbusSerial
                         md.ID = Convert.ToByte(_project.GetDevice("ID"));
 
 
-                        for (int j = 0; j < registerNumble; j++)
+                        for (int j = 0; j < registerNumber; j++)
                         {
 
 
@@ -164,9 +164,9 @@ namespace ModbusSerial
                                     // counter moves past it. For example, with the offset at 100
                                     // and a length of 8, the block covers 100 to 107 and the next
                                     // block starts at 108.
-                                    mdr.MemoryStartAddress = _coilStausOffset;
+                                    mdr.MemoryStartAddress = _coilStatusOffset;
 
-                                    _coilStausOffset += mdr.DataLength;
+                                    _coilStatusOffset += mdr.DataLength;
                                     break;
                                 case "DI":
                                     mdr.Type = RegType.InputStatus;
@@ -231,9 +231,9 @@ namespace ModbusSerial
 
                 // Unhandled exceptions from any thread are only written to the debug output from
                 // here.
-                AppDomain.CurrentDomain.UnhandledException += (s, eee) =>
+                AppDomain.CurrentDomain.UnhandledException += (s, e) =>
                {
-                   Exception ex = (Exception)eee.ExceptionObject;
+                   Exception ex = (Exception)e.ExceptionObject;
                    Debug.WriteLine("RTU error=" + ex.Message);
 
                };
