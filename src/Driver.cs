@@ -91,12 +91,8 @@ namespace ModbusSerial
 
 
                 #region 記錄使用幾個COM port
-                string CheckCOM;
-
                 for (int i = 0; i < comPortNumber; i++)
                 {
-                    CheckCOM = _project.GetDriver("ComPort" + i.ToString());
-
                     ModbusCom mcom = new ModbusCom();
 
                     mcom.COMPortName = _project.GetDriver("ComPort" + i.ToString());
@@ -290,9 +286,7 @@ namespace ModbusSerial
 
                     if (res != 0) continue;
 
-                    ThreadStart scan = dscan.Scan;
-
-                    Thread threadScan = new Thread(scan);
+                    Thread threadScan = new Thread(dscan.Scan);
 
                     listThreadScan.Add(threadScan);
 
