@@ -82,7 +82,7 @@ namespace ModbusSerial
 
                 byte ID = 0;
                 int Addr = 0;
-                int Lenth = 0;
+                int Length = 0;
                 int MemoryAddr = 0;
                 RegType _Type;
 
@@ -102,16 +102,16 @@ namespace ModbusSerial
 
                             _Type = modbusCom.ListDevice[i].ListRegister[j].Type;
                             Addr = modbusCom.ListDevice[i].ListRegister[j].StartAddress;
-                            Lenth = modbusCom.ListDevice[i].ListRegister[j].DataLength;
+                            Length = modbusCom.ListDevice[i].ListRegister[j].DataLength;
                             MemoryAddr = modbusCom.ListDevice[i].ListRegister[j].MemoryStartAddress;
 
                             switch (_Type)
                             {
                                 case RegType.CoilStatus:
 
-                                    bool[] datasBool = master.ReadCoils(ID, (ushort)Addr, (ushort)Lenth);
+                                    bool[] datasBool = master.ReadCoils(ID, (ushort)Addr, (ushort)Length);
 
-                                    for (int ii = 0; ii < Lenth; ii++)
+                                    for (int ii = 0; ii < Length; ii++)
                                     {
                                         if (datasBool[ii])
                                             tmpCoilStatus[ii + MemoryAddr] = 1;
@@ -120,20 +120,20 @@ namespace ModbusSerial
 
                                     }
 
-                                    RegOperator.WriteBits(_RegType.Coil, MemoryAddr, Lenth, boolArrToByteArr(datasBool));
+                                    RegOperator.WriteBits(_RegType.Coil, MemoryAddr, Length, boolArrToByteArr(datasBool));
 
                                     break;
                                 case RegType.HoldingRegister:
 
-                                    ushort[] datasUlong = master.ReadHoldingRegisters(ID, (ushort)Addr, (ushort)Lenth);
+                                    ushort[] datasUshort = master.ReadHoldingRegisters(ID, (ushort)Addr, (ushort)Length);
 
-                                    for (int ii = 0; ii < Lenth; ii++)
+                                    for (int ii = 0; ii < Length; ii++)
                                     {
-                                        tmpHoldingRegister[ii + MemoryAddr] = (Int16)datasUlong[ii];
+                                        tmpHoldingRegister[ii + MemoryAddr] = (Int16)datasUshort[ii];
                                     }
 
 
-                                    RegOperator.WriteInt16Regs(_RegType.AO, MemoryAddr, Lenth, ushortArrToShortArr(datasUlong));
+                                    RegOperator.WriteInt16Regs(_RegType.AO, MemoryAddr, Length, ushortArrToShortArr(datasUshort));
 
                                     break;
 
@@ -160,7 +160,7 @@ namespace ModbusSerial
                     if (!blockFailed)
                         RegOperator.WriteOneBit(_RegType.DI, modbusCom.ListDevice[i].StatusAddr, 1);
 
-                    System.Threading.Thread.Sleep(modbusCom.DelayBetweenPoll);
+                    Thread.Sleep(modbusCom.DelayBetweenPoll);
 
                 }
 
@@ -178,18 +178,18 @@ namespace ModbusSerial
         {
             byte ID = 0;
             int Addr = 0;
-            int Lenth = 0;
+            int Length = 0;
             int MemoryAddr = 0;
             RegType _Type;
 
             // These buffers hold at most 256 entries, so ReadBits into byteData assumes a coil
             // block is no longer than that.
-            ushort[] datasUlong = new ushort[256];
+            ushort[] datasUshort = new ushort[256];
             bool[] datasBool = new bool[256];
             byte[] byteData = new byte[256];
             Int16[] Int16Data = new Int16[256];
 
-            Array.Clear(datasUlong, 0, 256);
+            Array.Clear(datasUshort, 0, 256);
             Array.Clear(datasBool, 0, 256);
             Array.Clear(byteData, 0, 256);
             Array.Clear(Int16Data, 0, 256);
@@ -215,7 +215,7 @@ namespace ModbusSerial
 
                         _Type = modbusCom.ListDevice[i].ListRegister[j].Type;
                         Addr = modbusCom.ListDevice[i].ListRegister[j].StartAddress;
-                        Lenth = modbusCom.ListDevice[i].ListRegister[j].DataLength;
+                        Length = modbusCom.ListDevice[i].ListRegister[j].DataLength;
                         MemoryAddr = modbusCom.ListDevice[i].ListRegister[j].MemoryStartAddress;
 
                         switch (_Type)
@@ -225,10 +225,10 @@ namespace ModbusSerial
                                 // For each coil, the shared-memory value is compared with the
                                 // shadow. Only a coil that differs is written to the device. The
                                 // whole block is read again on each iteration.
-                                for (int k = 0; k < Lenth; k++)
+                                for (int k = 0; k < Length; k++)
                                 {
 
-                                    RegOperator.ReadBits(_RegType.Coil, MemoryAddr, Lenth, byteData);
+                                    RegOperator.ReadBits(_RegType.Coil, MemoryAddr, Length, byteData);
 
                                     Console.WriteLine(string.Format("byteData[{0}]={1},tmpCoilStatus[{2}]={3}", k, byteData[k], k + MemoryAddr, tmpCoilStatus[k + MemoryAddr]));
                                     if (byteData[k] != tmpCoilStatus[k + MemoryAddr])
@@ -266,12 +266,12 @@ namespace ModbusSerial
                                     // The coils are read back after any writes. Both shared memory
                                     // and the shadow then take the device's actual state, so a
                                     // rejected write is replaced by the device value on this pass.
-                                    datasBool = master.ReadCoils(ID, (ushort)Addr, (ushort)Lenth);
+                                    datasBool = master.ReadCoils(ID, (ushort)Addr, (ushort)Length);
                                      
-                                    RegOperator.WriteBits(_RegType.Coil, MemoryAddr, Lenth, boolArrToByteArr(datasBool));
+                                    RegOperator.WriteBits(_RegType.Coil, MemoryAddr, Length, boolArrToByteArr(datasBool));
 
                                     //copy data to tmp
-                                    Array.Copy(boolArrToByteArr(datasBool), 0, tmpCoilStatus, MemoryAddr, Lenth);
+                                    Array.Copy(boolArrToByteArr(datasBool), 0, tmpCoilStatus, MemoryAddr, Length);
                                   
 
                                     // Any successful read sets the status back to 1, even if an
@@ -301,9 +301,9 @@ namespace ModbusSerial
                                 {
 
 
-                                    datasBool = master.ReadInputs(ID, (ushort)Addr, (ushort)Lenth);
+                                    datasBool = master.ReadInputs(ID, (ushort)Addr, (ushort)Length);
 
-                                    RegOperator.WriteBits(_RegType.DI, MemoryAddr, Lenth, boolArrToByteArr(datasBool));
+                                    RegOperator.WriteBits(_RegType.DI, MemoryAddr, Length, boolArrToByteArr(datasBool));
 
                                     RegOperator.WriteOneBit(_RegType.DI, modbusCom.ListDevice[i].StatusAddr, 1);
 
@@ -328,9 +328,9 @@ namespace ModbusSerial
                                 try
                                 {
 
-                                    datasUlong = master.ReadInputRegisters(ID, (ushort)Addr, (ushort)Lenth);
+                                    datasUshort = master.ReadInputRegisters(ID, (ushort)Addr, (ushort)Length);
 
-                                    RegOperator.WriteInt16Regs(_RegType.AI, MemoryAddr, Lenth, ushortArrToShortArr(datasUlong));
+                                    RegOperator.WriteInt16Regs(_RegType.AI, MemoryAddr, Length, ushortArrToShortArr(datasUshort));
 
                                     RegOperator.WriteOneBit(_RegType.DI, modbusCom.ListDevice[i].StatusAddr, 1);
 
@@ -352,7 +352,7 @@ namespace ModbusSerial
                             case RegType.HoldingRegister:
 
 
-                                for (int k = 0; k < Lenth; k++)
+                                for (int k = 0; k < Length; k++)
                                 {
 
                                     // Only one register is read, into Int16Data[0], at the address
@@ -392,14 +392,14 @@ namespace ModbusSerial
                                 try
                                 {
 
-                                    datasUlong = master.ReadHoldingRegisters(ID, (ushort)Addr, (ushort)Lenth);
+                                    datasUshort = master.ReadHoldingRegisters(ID, (ushort)Addr, (ushort)Length);
 
 
-                                    RegOperator.WriteInt16Regs(_RegType.AO, MemoryAddr, Lenth, ushortArrToShortArr(datasUlong));
+                                    RegOperator.WriteInt16Regs(_RegType.AO, MemoryAddr, Length, ushortArrToShortArr(datasUshort));
 
                                     // The shadow is updated from the device values after the
                                     // writes, just as with coils.
-                                    Array.Copy(ushortArrToShortArr(datasUlong), 0, tmpHoldingRegister, MemoryAddr, Lenth);
+                                    Array.Copy(ushortArrToShortArr(datasUshort), 0, tmpHoldingRegister, MemoryAddr, Length);
                                     
 
                                     RegOperator.WriteOneBit(_RegType.DI, modbusCom.ListDevice[i].StatusAddr, 1);
@@ -510,7 +510,7 @@ namespace ModbusSerial
             }
             catch
             {
-                Debug.WriteLine("SerialClose error=" + "");
+                Debug.WriteLine("SerialClose error=");
             }
         }
 
